@@ -185,5 +185,31 @@ namespace File_Transfer_Tests
                 harness.Stop();
             }
         }
+
+        [Fact]
+        public void CleanupDeletesOldBackupsInBothLayouts()
+        {
+            using (var harness = new ServiceHarness())
+            {
+                var backup = harness.Local("Statuses", "Backup");
+                var old = Path.Combine(backup, "2019", "01", "02", "030405");
+                var oldFlat = Path.Combine(backup, "201901020304");
+                var today = Path.Combine(backup, DateTime.Now.ToString("yyyy"), DateTime.Now.ToString("MM"), DateTime.Now.ToString("dd"), "000000");
+                var notADate = Path.Combine(backup, "kept");
+                foreach (var folder in new[] { old, oldFlat, today, notADate })
+                {
+                    Directory.CreateDirectory(folder);
+                    File.WriteAllText(Path.Combine(folder, "status1.xml"), "<status/>");
+                }
+
+                harness.Start(new[] { "Statuses" },
+                    new Dictionary<string, string> { { "Cleanup/IsEnabled", "True" }, { "Cleanup/RetentionPeriod", "30" } });
+                harness.WaitFor(() => !Directory.Exists(old) && !Directory.Exists(oldFlat), "the old backups to go");
+                harness.Stop();
+
+                Assert.True(Directory.Exists(today));
+                Assert.True(Directory.Exists(notADate));
+            }
+        }
     }
 }

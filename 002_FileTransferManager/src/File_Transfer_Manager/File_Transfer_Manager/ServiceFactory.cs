@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using File_Transfer_Manager.Cleanup;
 using File_Transfer_Manager.Combined;
 using File_Transfer_Manager.Download;
 
@@ -84,6 +85,12 @@ namespace File_Transfer_Manager
                 var podDownload = new DownloadService(
                     (int) Configuration.Instance.Setting(Configuration.ProcessType.PodDownload).Interval);
                 services.Add(podDownload);
+            }
+
+            if (Configuration.Instance.CleanUpServiceSettings.IsEnabled)
+            {
+                var cleanUpService = new CleanUpService(3600);
+                services.Add(cleanUpService);
             }
 
             return services;

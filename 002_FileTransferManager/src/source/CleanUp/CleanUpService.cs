@@ -65,13 +65,13 @@ namespace File_Transfer_Manager.Cleanup
                     //get folders info
                     var backupDir = new DirectoryInfo(folder);
 
-                    foreach (var f in backupDir.GetDirectories())
+                    foreach (var f in backupDir.GetDirectories("*", SearchOption.AllDirectories))
                     {
-                        var folderName = f.Name;
+                        var folderName = f.FullName.Substring(backupDir.FullName.Length).Replace(Path.DirectorySeparatorChar.ToString(), "");
                         var dirDate = new DateTime();
-                        var dirFormat = "yyyyMMddHHmm";
+                        var dirFormat = new[] { "yyyyMMddHHmm", "yyyyMMddHHmmss" };
 
-                        //check if folder matches the date format yyyyMMddHHmm
+                        //check if folder matches the date format yyyyMMddHHmm or yyyyMMddHHmmss
                         if (DateTime.TryParseExact(folderName, dirFormat, System.Globalization.CultureInfo.InvariantCulture,
                             System.Globalization.DateTimeStyles.None, out dirDate))
                         {
