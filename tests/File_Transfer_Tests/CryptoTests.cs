@@ -25,6 +25,16 @@ namespace File_Transfer_Tests
         }
 
         [Fact]
+        public void CharactersOutsideTheTableAreLeftAsTheyAre()
+        {
+            var crypto = new Crypto();
+            var encrypted = crypto.EncryptString("ftp pass");
+
+            Assert.Equal(' ', encrypted[3]);
+            Assert.Equal("ftp pass", crypto.DecryptString(encrypted));
+        }
+
+        [Fact]
         public void EncryptMd5HashGivesUpperCaseHex()
         {
             Assert.Equal("900150983CD24FB0D6963F7D28E17F72", new Crypto().EncryptMd5Hash("abc"));

@@ -12,7 +12,7 @@ namespace File_Transfer_Manager
         public Crypto()
         {
             _maxRow = 5;
-            _maxEncrypt = 96;
+            _maxEncrypt = 93;
         }
 
         #region "-- Public Methods --"
