@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using File_Transfer_Manager;
 using File_Transfer_Manager.Listener;
+using File_Transfer_Manager.Uploader;
 using File_Transfer_Manager.Watcher;
 using Xunit;
 
@@ -39,6 +43,43 @@ namespace File_Transfer_Tests
             Assert.True(File.Exists(moved));
             Assert.False(File.Exists(Path.Combine(_folder, "status1.xml")));
             Assert.True(File.Exists(Path.Combine(_folder, "other.xml")));
+        }
+
+        [Fact]
+        public async Task UploadSnifferRunSkipsWhileATimedCheckWaitsForAFullQueue()
+        {
+            File.WriteAllText(Path.Combine(_folder, "status2.xml"), "<status/>");
+            var queue = new BlockingCollection<string>(1) { "status1.xml" };
+
+            using (var sniffer = new UploadSniffer(ref queue, _folder, 1, "status*.xml") { EnableTimer = true })
+            {
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(_folder, "Upload.001", "status2.xml")), 10000));
+
+                var run = Task.Run(() => sniffer.Run());
+                Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
+                Assert.Equal("status1.xml", queue.Take());
+                Assert.True(SpinWait.SpinUntil(() => queue.Count == 1, 10000));
+            }
+        }
+
+        [Fact]
+        public async Task FileUploaderIsActiveWhileItWaitsToReadAFile()
+        {
+            var file = Path.Combine(_folder, "status1.xml");
+            var queue = new BlockingCollection<string>();
+            var uploader = new FileUploader(ref queue, Configuration.ProcessType.Statuses);
+            new Thread(uploader.Run) { IsBackground = true }.Start();
+
+            // still being written: the uploader waits 30 seconds before it tries to read it again
+            using (new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                queue.Add(file);
+                Assert.True(SpinWait.SpinUntil(() => uploader.FileName == file, 10000));
+
+                var active = Task.Run(() => uploader.IsActive);
+                Assert.Same(active, await Task.WhenAny(active, Task.Delay(5000)));
+                Assert.True(await active);
+            }
         }
 
         [Fact]

@@ -17,6 +17,7 @@ namespace File_Transfer_Manager.Listener
         private readonly System.Timers.Timer _timer;
         protected bool _recursive;
         private static readonly object locker = new object();
+        private readonly object activeLocker = new object();
         private bool _active;
 
         /// <summary>
@@ -102,14 +103,14 @@ namespace File_Transfer_Manager.Listener
         {
             get
             {
-                lock (locker)
+                lock (activeLocker)
                 {
                     return _active;
                 }
             }
             private set
                 {
-                lock (locker)
+                lock (activeLocker)
                 {
                     _active = value;
                 }

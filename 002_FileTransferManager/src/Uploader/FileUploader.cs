@@ -13,6 +13,7 @@ namespace File_Transfer_Manager.Uploader
         private readonly BlockingCollection<string> _fileQueue;
         private Configuration.ProcessType _processType;
         private static readonly object locker = new object();
+        private readonly object activeLocker = new object();
 
         private bool _active;
         private bool _isRetry;
@@ -47,14 +48,14 @@ namespace File_Transfer_Manager.Uploader
         public bool IsActive {
             get
             {
-                lock (locker)
+                lock (activeLocker)
                 {
                     return _active;
                 }
             }
             private set
                 {
-                lock (locker)
+                lock (activeLocker)
                 {
                     _active = value;
                 }
