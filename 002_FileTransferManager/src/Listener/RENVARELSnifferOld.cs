@@ -70,11 +70,11 @@ namespace File_Transfer_Manager.Listener
                         {
                             try
                             {
-                                if (!xmlFiles.Contains(fileNameXml))
+                                string newFileNameXml = Path.Combine(_uploadDirectory, Path.GetFileName(fileNameXml));
+                                if (!xmlFiles.Contains(newFileNameXml))
                                 {
                                     // Move .xml file to .001 dir
 
-                                    string newFileNameXml = Path.Combine(_uploadDirectory, Path.GetFileName(fileNameXml));
                                     File.Move(fileNameXml, newFileNameXml);
                                     xmlFiles.Add(newFileNameXml);
 
@@ -289,6 +289,9 @@ namespace File_Transfer_Manager.Listener
             }
             finally
             {
+                // Keep only the files still waiting in the upload directory
+                xmlFiles.RemoveAll(f => !File.Exists(f));
+                jpgFiles.RemoveAll(f => !File.Exists(f));
                 _uploading = false;
             }
         }
