@@ -6,13 +6,13 @@ namespace File_Transfer_Manager
 {
     public class Crypto
     {
-        private readonly int _maxRow;
-        private readonly int _maxEncrypt;
+        private readonly int _lastColumn;
+        private readonly int _lastRow;
 
         public Crypto()
         {
-            _maxRow = 5;
-            _maxEncrypt = 93;
+            _lastColumn = 5;
+            _lastRow = 93;
         }
 
         #region "-- Public Methods --"
@@ -27,7 +27,7 @@ namespace File_Transfer_Manager
 
             for (var i = 0; i != toEncrypt.Length; i++)
             {
-                if (arrayColumn == _maxRow) { arrayColumn = 0; }
+                if (arrayColumn == _lastColumn) { arrayColumn = 0; }
 
                 var character = toEncrypt[i];
                 arrayColumn = arrayColumn + 1;
@@ -44,7 +44,7 @@ namespace File_Transfer_Manager
 
             for (var i = 0; i != toDecrypt.Length; i++)
             {
-                if (arrayColumn == _maxRow) { arrayColumn = 0; }
+                if (arrayColumn == _lastColumn) { arrayColumn = 0; }
 
                 var character = toDecrypt[i];
                 arrayColumn = arrayColumn + 1;
@@ -165,7 +165,7 @@ namespace File_Transfer_Manager
                 {'-', 'y', '9', 'Y', 'p', '8'}
             };
 
-            for (i = 0; i <= _maxEncrypt; i++)
+            for (i = 0; i <= _lastRow; i++)
             {
                 if (characterProfiles[i,arrayColumn] != character) { continue; }
                 character = characterProfiles[i,encryptionArrayColumn];
