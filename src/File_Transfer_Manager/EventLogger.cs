@@ -43,12 +43,10 @@ namespace File_Transfer_Manager
         {
             try
             {
-                var output = message;
-
                 if (!EventLog.SourceExists(_source))
                 { EventLog.CreateEventSource(_source, _log); }
 
-                EventLog.WriteEntry(_source, output, EventLogEntryType.Information);
+                EventLog.WriteEntry(_source, message, EventLogEntryType.Information);
             }
             catch { }
         }
@@ -57,12 +55,10 @@ namespace File_Transfer_Manager
         {
             try
             {
-                var output = message;
-
                 if (!EventLog.SourceExists(_source))
                 { EventLog.CreateEventSource(_source, _log); }
 
-                EventLog.WriteEntry(_source, output, EventLogEntryType.Error);
+                EventLog.WriteEntry(_source, message, EventLogEntryType.Error);
             }
             catch { }
         }
@@ -71,12 +67,10 @@ namespace File_Transfer_Manager
         {
             try
             {
-                var output = message;
-
                 if (!EventLog.SourceExists(_source))
                 { EventLog.CreateEventSource(_source, _log); }
 
-                EventLog.WriteEntry(_source, output, EventLogEntryType.Error);
+                EventLog.WriteEntry(_source, message, EventLogEntryType.Error);
             }
             catch { }
         }

@@ -9,9 +9,6 @@ namespace File_Transfer_Manager
     {
         public static bool UploadFile(string file, SettingsInformation setting)
         {
-            bool result = true;
-            string ext = Path.GetExtension(file);
-
             try
             {
                 string requestPath = string.Format(@"ftp://{0}:{1}/{2}/{3}.upf",
@@ -71,13 +68,12 @@ namespace File_Transfer_Manager
                 return false;
             }
 
-            return result;
+            return true;
         }
 
         public static bool DeleteFile(string file, SettingsInformation setting)
         {
             bool result = true;
-            string ext = Path.GetExtension(file);
 
             try
             {
@@ -112,7 +108,6 @@ namespace File_Transfer_Manager
         public static bool CheckUploadedLength(string file, SettingsInformation setting)
         {
             bool result = true;
-            string ext = Path.GetExtension(file);
 
             try
             {
@@ -173,8 +168,6 @@ namespace File_Transfer_Manager
 
             try
             {
-                FileInfo info = new FileInfo(file);
-
                 string path = string.Format(@"ftp://{0}:{1}/{2}/{3}.upf",
                     setting.HostName, setting.Port, setting.FTPLocation, Path.GetFileNameWithoutExtension(file));
 
@@ -308,7 +301,6 @@ namespace File_Transfer_Manager
                     if (stream != null)
                     {
                         BinaryReader reader = new BinaryReader(stream);
-                        long fileSize = response.ContentLength;
 
                         string tempFilePath = outputDirectory + tempFilename;
                         string filePath;
@@ -317,7 +309,7 @@ namespace File_Transfer_Manager
                             byte[] buffer = new byte[1024];
                             int readCount;
 
-                            while ((readCount = reader.Read(buffer, 0, 1024)) > 0)
+                            while ((readCount = reader.Read(buffer, 0, buffer.Length)) > 0)
                             {
                                 writer.Write(buffer, 0, readCount);
                             }
