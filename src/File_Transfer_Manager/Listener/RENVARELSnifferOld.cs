@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Collections.Concurrent;
-using File_Transfer_Manager.Listener;
-using File_Transfer_Manager.Download;
-using File_Transfer_Manager.Combined;
 
 namespace File_Transfer_Manager.Listener
 {
@@ -78,7 +75,7 @@ namespace File_Transfer_Manager.Listener
                                     File.Move(fileNameXml, newFileNameXml);
                                     xmlFiles.Add(newFileNameXml);
 
-                                    System.IO.FileInfo xmlFile = new System.IO.FileInfo(fileNameXml);
+                                    FileInfo xmlFile = new FileInfo(fileNameXml);
                                     foreach (var jpg in xmlFile.Directory.GetFiles("*.jpg")) // assuming JPG
                                     {
                                         string newFileName = Path.Combine(_uploadDirectory, Path.GetFileName(jpg.FullName));

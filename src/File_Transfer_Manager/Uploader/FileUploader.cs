@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using File_Transfer_Manager.Combined;
 
 namespace File_Transfer_Manager.Uploader
 {
