@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using File_Transfer_Manager.Combined;
@@ -24,7 +23,10 @@ namespace File_Transfer_Manager.Download
 
                 List<string> fileFilter = new List<string>();
                 fileFilter.AddRange(
-                    filelist.Select(filename => new {filename, extension = Path.GetExtension(filename)}).Where(d => d.extension != null && d.extension.ToLower() != ".upf").Select(d => d.filename));
+                    from filename in filelist
+                    let extension = Path.GetExtension(filename)
+                    where extension != null && extension.ToLower() != ".upf"
+                    select filename);
 
                 if (!fileFilter.Any())
                     return;
